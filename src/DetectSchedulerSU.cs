@@ -27,6 +27,7 @@ namespace DetectSchedulerSetting
         int minute = 0;
         string newRunAtTime = "11:00";
         string installDir = String.Empty;
+        System.Random rd = new System.Random();
 		
 		[STAThread]
 		public static int Main(string[] args)
@@ -453,9 +454,6 @@ namespace DetectSchedulerSetting
         private int RandomGenerator(string type)
         {
         		int result = 0;
-        		// A new Random is seeded from the clock on each call. The day, hour and minute
-        		// drawn back to back in SetScheduler can therefore come from the same seed.
-        		System.Random rd = new System.Random();
             	if ( type == "day" )
             	{
             		System.DateTime toDay = DateTime.Today;
