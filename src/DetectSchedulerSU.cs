@@ -110,6 +110,7 @@ namespace DetectSchedulerSetting
 				{
 					newRunAtTime = runattime;
 				}
+				rente.Close();
 				this.UpdateDefaultRegRunAt();
 				
 				sw.WriteLine("Get scheduled day and hour from registry, RunAt = " + runattime);
@@ -165,6 +166,13 @@ namespace DetectSchedulerSetting
 			{
 				sw.WriteLine("an error in detect first installation, error message: " + exception.Message);
 				result = false;
+			}
+			finally
+			{
+				if (rente != null)
+				{
+					rente.Close();
+				}
 			}
 			sw.WriteLine("the flag of first install is: " + result);
 			return result;
@@ -385,6 +393,7 @@ namespace DetectSchedulerSetting
 				if (rkSU != null)
 				{
 					installDir = (string)rkSU.GetValue("InstallationDir");
+					rkSU.Close();
 					if (installDir == null || installDir.Length == 0)
 					{
 						//default install directory
@@ -513,12 +522,20 @@ namespace DetectSchedulerSetting
 				// Waits for the reload to finish so the scheduler has the new time before the
 				// method goes on.
 				proc.WaitForExit();
+				proc.Close();
 			
 				sw.WriteLine("update scheduler day = " + day + " hour = " + hour + " minute = " + minute);
 			}
 			catch (Exception exception)
 			{
 				sw.WriteLine("An error is occurred when setting scheduler, error message:  " + exception.Message);
+			}
+			finally
+			{
+				if (rente != null)
+				{
+					rente.Close();
+				}
 			}
 		}
 		
@@ -558,6 +575,13 @@ namespace DetectSchedulerSetting
 			{
 				sw.WriteLine("An error is occurred when randomizing minute scheduler, error message:  " + e.Message);
 			}
+			finally
+			{
+				if (rente != null)
+				{
+					rente.Close();
+				}
+			}
 			
 		}
 		
@@ -594,6 +618,13 @@ namespace DetectSchedulerSetting
 			{
 				sw.WriteLine("An error is occurred when randomizing minute scheduler, error message:  " + e.Message);
 			}
+			finally
+			{
+				if (rente != null)
+				{
+					rente.Close();
+				}
+			}
 		}
 		
 		private void SetMinuteScheduler()
@@ -618,12 +649,20 @@ namespace DetectSchedulerSetting
 				proc.StartInfo.FileName = path;
 				proc.Start();
 				proc.WaitForExit();
+				proc.Close();
 			
 				sw.WriteLine("update scheduler minute = " + minute);
 			}
 			catch (Exception exception)
 			{
 				sw.WriteLine("An error is occurred when setting minute scheduler, error message:  " + exception.Message);
+			}
+			finally
+			{
+				if (rente != null)
+				{
+					rente.Close();
+				}
 			}
 		}
 		
@@ -635,6 +674,7 @@ namespace DetectSchedulerSetting
 				if (rkSU != null)
 				{
 					installDir = (string)rkSU.GetValue("InstallationDir");
+					rkSU.Close();
 					if (installDir == null || installDir.Length == 0)
 					{
 						//default install directory
