@@ -96,21 +96,21 @@ namespace DetectSchedulerSetting
 			try
 			{
 				
-				Microsoft.Win32.RegistryKey rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
+				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
 			
-				string runattime = (string) rente.GetValue("RunAt");
+				string runattime = (string) key.GetValue("RunAt");
 				// An hour-only value such as "14" becomes "14:00". A value that already holds a
 				// colon is kept as it is.
 				if ( (runattime.IndexOf(":")) < 0 )
 				{
 					newRunAtTime = runattime + ":00";
-					rente.SetValue("RunAt", newRunAtTime);
+					key.SetValue("RunAt", newRunAtTime);
 				}
 				else
 				{
 					newRunAtTime = runattime;
 				}
-				rente.Close();
+				key.Close();
 				this.UpdateDefaultRegRunAt();
 				
 				sw.WriteLine("Get scheduled day and hour from registry, RunAt = " + runattime);
@@ -129,13 +129,13 @@ namespace DetectSchedulerSetting
 			//
 			
 			bool result = false;
-			Microsoft.Win32.RegistryKey rente = null;
+			Microsoft.Win32.RegistryKey key = null;
 			try
 			{
-				rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(scheduler);
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(scheduler);
 				
 				//If there is no scheduler settings key, that means first to install the SU. Need to set random time
-				if ( rente == null)
+				if ( key == null)
 				{
 					// The random day, hour and minute must be set here first, because newRunAtTime
 					// and default.reg are built from them.
@@ -169,9 +169,9 @@ namespace DetectSchedulerSetting
 			}
 			finally
 			{
-				if (rente != null)
+				if (key != null)
 				{
-					rente.Close();
+					key.Close();
 				}
 			}
 			sw.WriteLine("the flag of first install is: " + result);
@@ -497,7 +497,7 @@ namespace DetectSchedulerSetting
         
 		private void SetScheduler()
 		{
-			Microsoft.Win32.RegistryKey rente = null;
+			Microsoft.Win32.RegistryKey key = null;
 			
 			try
 			{
@@ -505,13 +505,13 @@ namespace DetectSchedulerSetting
 				hour = RandomGenerator("hour");
 				minute = RandomGenerator("minute");
 			
-				rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( schedulerTask, true );
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( schedulerTask, true );
 			
 				//install task, stginst mode is 8
-				rente.SetValue("Mode", 8);
-				rente.SetValue("DayOfMonth", day);
-                rente.SetValue("Hour", hour);
-                rente.SetValue("Minute", minute);
+				key.SetValue("Mode", 8);
+				key.SetValue("DayOfMonth", day);
+                key.SetValue("Hour", hour);
+                key.SetValue("Minute", minute);
 				
 				string path = @"Common Files\Evritra\Scheduler\reloadsched.exe";
 				path = System.IO.Path.Combine( Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), path);
@@ -532,23 +532,23 @@ namespace DetectSchedulerSetting
 			}
 			finally
 			{
-				if (rente != null)
+				if (key != null)
 				{
-					rente.Close();
+					key.Close();
 				}
 			}
 		}
 		
 		private void RandomizeMinuteMonthly()
 		{	
-			Microsoft.Win32.RegistryKey rente = null;
+			Microsoft.Win32.RegistryKey key = null;
 			try
 			{
-				rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
 				// RunOn must parse as an integer. Otherwise the catch skips the RunAt change and
 				// the default.reg rewrite.
-				day = int.Parse((string)rente.GetValue("RunOn"));
-				string runattime = (string) rente.GetValue("RunAt");
+				day = int.Parse((string)key.GetValue("RunOn"));
+				string runattime = (string) key.GetValue("RunAt");
 				if ( (runattime.IndexOf(":")) < 0 )
 				{
 					// A minute is drawn only when RunAt is an hour without minutes. A time that
@@ -562,7 +562,7 @@ namespace DetectSchedulerSetting
 					{
 						newRunAtTime = runattime + ":" + minute.ToString();
 					}
-					rente.SetValue("RunAt", newRunAtTime);
+					key.SetValue("RunAt", newRunAtTime);
 				}
 				else
 				{
@@ -577,9 +577,9 @@ namespace DetectSchedulerSetting
 			}
 			finally
 			{
-				if (rente != null)
+				if (key != null)
 				{
-					rente.Close();
+					key.Close();
 				}
 			}
 			
@@ -587,11 +587,11 @@ namespace DetectSchedulerSetting
 		
 		private void RandomizeMinuteWeekly()
 		{	
-			Microsoft.Win32.RegistryKey rente = null;
+			Microsoft.Win32.RegistryKey key = null;
 			try
 			{
-				rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
-				string runattime = (string) rente.GetValue("RunAt");
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( scheduler, true );
+				string runattime = (string) key.GetValue("RunAt");
 				if ( (runattime.IndexOf(":")) < 0 )
 				{
 					this.SetMinuteScheduler();
@@ -603,7 +603,7 @@ namespace DetectSchedulerSetting
 					{
 						newRunAtTime = runattime + ":" + minute.ToString();
 					}
-					rente.SetValue("RunAt", newRunAtTime);
+					key.SetValue("RunAt", newRunAtTime);
 				}
 				else
 				{
@@ -620,16 +620,16 @@ namespace DetectSchedulerSetting
 			}
 			finally
 			{
-				if (rente != null)
+				if (key != null)
 				{
-					rente.Close();
+					key.Close();
 				}
 			}
 		}
 		
 		private void SetMinuteScheduler()
 		{
-			Microsoft.Win32.RegistryKey rente = null;
+			Microsoft.Win32.RegistryKey key = null;
 			
 			try
 			{
@@ -637,10 +637,10 @@ namespace DetectSchedulerSetting
 				// has them.
 				minute = RandomGenerator("minute");
 			
-				rente = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( schedulerTask, true );
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( schedulerTask, true );
 			
 				//just to change minute settings.
-				rente.SetValue("Minute", minute);
+				key.SetValue("Minute", minute);
 				
 				string path = @"Common Files\Evritra\Scheduler\reloadsched.exe";
 				path = System.IO.Path.Combine( Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), path);
@@ -659,9 +659,9 @@ namespace DetectSchedulerSetting
 			}
 			finally
 			{
-				if (rente != null)
+				if (key != null)
 				{
-					rente.Close();
+					key.Close();
 				}
 			}
 		}
