@@ -402,7 +402,7 @@ namespace DetectSchedulerSetting
 					if ( System.IO.File.Exists( System.IO.Path.Combine(installDir, @"default\default.reg") ) )
 					{
 						System.IO.StreamReader sr = new System.IO.StreamReader(System.IO.Path.Combine(installDir, @"default\default.reg"));
-						System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(installDir, @"default\default_back.reg"));
+						System.IO.StreamWriter backWriter = new System.IO.StreamWriter(System.IO.Path.Combine(installDir, @"default\default_back.reg"));
 						
 						string sumsg = String.Empty;
 						string tmpmsg = String.Empty;
@@ -427,9 +427,9 @@ namespace DetectSchedulerSetting
 						
 						// The new text goes to default_back.reg first. The original is then
 						// deleted and replaced by a copy of it, and the temporary file is removed.
-						sw.Write(sumsg);
-						sw.Flush();
-						sw.Close();
+						backWriter.Write(sumsg);
+						backWriter.Flush();
+						backWriter.Close();
 						sr.Close();
 						
 						System.IO.File.Delete( System.IO.Path.Combine(installDir, @"default\default.reg") );
@@ -683,7 +683,7 @@ namespace DetectSchedulerSetting
 					if (System.IO.File.Exists(System.IO.Path.Combine(installDir, @"default\default.reg") ) )
 					{
 						System.IO.StreamReader sr = new System.IO.StreamReader(System.IO.Path.Combine(installDir, @"default\default.reg"));
-						System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(installDir, @"default\default_back.reg"));
+						System.IO.StreamWriter backWriter = new System.IO.StreamWriter(System.IO.Path.Combine(installDir, @"default\default_back.reg"));
 						
 						string sumsg = String.Empty;
 						string tmpmsg = String.Empty;
@@ -701,9 +701,9 @@ namespace DetectSchedulerSetting
 							}
 						}
 						
-						sw.Write(sumsg);
-						sw.Flush();
-						sw.Close();
+						backWriter.Write(sumsg);
+						backWriter.Flush();
+						backWriter.Close();
 						sr.Close();
 						
 						System.IO.File.Delete(System.IO.Path.Combine(installDir, @"default\default.reg"));
