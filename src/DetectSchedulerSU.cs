@@ -304,14 +304,14 @@ namespace DetectSchedulerSetting
 			//
 			
 			//Default values
-			string dateValue = "11";
+			string hourValue = "11";
 			string timeValue = "11:00";
-			string weekValue = "1";
+			string dayValue = "1";
 			string monthly = "monthly";
 			string weekly = "weekly";
 			string notify = "notify";
 			
-			int date = 99;
+			int status = 99;
 			
 			Microsoft.Win32.RegistryKey key = null;
 			
@@ -329,45 +329,45 @@ namespace DetectSchedulerSetting
 				if (Frequency.ToLower() == monthly)
 				{
 					//default settings on user interface
-					if (RunOn == weekValue)
+					if (RunOn == dayValue)
 					{
 						// The settings count as untouched only when RunOn is "1", RunAt is "11" or
 						// "11:00" and NotifyOptions is "notify". Any other combination is treated
 						// as already customised or randomized.
-						if ((RunAt == dateValue) || (RunAt == timeValue))
+						if ((RunAt == hourValue) || (RunAt == timeValue))
 						{
 							if (NUValue.ToLower() == notify)
 							{
 								sw.WriteLine("scheduler settings have not been randomized before and NotifyOptions=NOTIFY.");
-								date = 0;
+								status = 0;
 							}
 							else
 							{
 								sw.WriteLine("scheduler settings have been randomized before or NotifyOptions=DOWNLOAD or INSTALL.");
-								date = 1;
+								status = 1;
 							}
 						}
 						else
 						{
 							sw.WriteLine("scheduler settings have been randomized before or NotifyOptions=DOWNLOAD or INSTALL.");
-							date = 1;							
+							status = 1;							
 						}
 					}
 					else
 					{
 						sw.WriteLine("scheduler settings have been randomized before or NotifyOptions=DOWNLOAD or INSTALL.");
-						date = 1;
+						status = 1;
 					}
 				}
 				else if (Frequency.ToLower() == weekly)
 				{
 					sw.WriteLine("Frequency mode of scheduler is weekly.");
-					date = 2;					
+					status = 2;					
 				}
 				else
 				{
 					sw.WriteLine("other circumstances of scheduler settings");
-					date = 3;
+					status = 3;
 				}
 			}
 			catch (Exception exception)
@@ -382,7 +382,7 @@ namespace DetectSchedulerSetting
 					key.Close();
 				}
 			}	
-			return date;		
+			return status;		
 		}
 		
 		private void UpdateDefaultReg()
