@@ -465,21 +465,20 @@ namespace DetectSchedulerSetting
         		int result = 0;
             	if ( type == "day" )
             	{
-            		System.DateTime toDay = DateTime.Today;
-            		int ofMonth = toDay.Day;
+            		int dayOfMonth = DateTime.Today.Day;
             		
-            		if ( (1 <= ofMonth) && (ofMonth < 25) )
+            		if ( (1 <= dayOfMonth) && (dayOfMonth < 25) )
             		{
                 		// Picking a day later than today means the first monthly run is still
                 		// ahead this month. The top bound keeps the day at 27 or lower, so it
                 		// exists in every month.
-                		result = rd.Next(ofMonth + 1, 28);
+                		result = rd.Next(dayOfMonth + 1, 28);
             		}
-            		else if ( (25 <= ofMonth) && (ofMonth <= 28) )
+            		else if ( (25 <= dayOfMonth) && (dayOfMonth <= 28) )
             		{
             			result = rd.Next(2, 24);
             		}
-            		else if ( (28 < ofMonth) && (ofMonth <= 31) )
+            		else if ( (28 < dayOfMonth) && (dayOfMonth <= 31) )
             		{
             			result = rd.Next(2, 28);
             		}
